@@ -1,4 +1,3 @@
-using X3FTester.Network;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
@@ -18,7 +17,6 @@ using Windows.Storage.Pickers;
 using Windows.Foundation.Metadata;
 using WinRT.Interop;
 using System.Management;
-using PInvoke;
 using MediaColor = Microsoft.UI.Colors;
 using MediaRectangle = Microsoft.UI.Xaml.Shapes.Rectangle;
 using System.Runtime;

@@ -1,5 +1,4 @@
 using Microsoft.UI.Xaml.Controls;
-using X3FTester.Log;
 
 namespace X3FTester.ManageDevice.FirmwareUpdate
 {
