@@ -48,6 +48,8 @@ public partial class App : Application
     {
         var activationArgs = Microsoft.Windows.AppLifecycle.AppInstance
             .GetCurrent().GetActivatedEventArgs();
+        // Later activations, such as the sign-in link redirected by a second process, arrive here.
+        Microsoft.Windows.AppLifecycle.AppInstance.GetCurrent().Activated += OnActivated;
         // When the app is started by the sign-in app link, it only delivers the callback and
         // returns. HandleProtocolActivation creates the window if none exists yet.
         if (activationArgs.Kind == Microsoft.Windows.AppLifecycle.ExtendedActivationKind.Protocol)
@@ -81,6 +83,18 @@ public partial class App : Application
         else
         {
             _window.NavigateToLogin();
+        }
+    }
+
+    /// <summary>
+    /// Raised off the UI thread, so the link is handled on the window's dispatcher.
+    /// </summary>
+    private void OnActivated(object? sender, Microsoft.Windows.AppLifecycle.AppActivationArguments args)
+    {
+        if (args.Kind == Microsoft.Windows.AppLifecycle.ExtendedActivationKind.Protocol
+            && args.Data is Windows.ApplicationModel.Activation.IProtocolActivatedEventArgs protocolArgs)
+        {
+            _window?.DispatcherQueue.TryEnqueue(() => HandleProtocolActivation(protocolArgs.Uri));
         }
     }
 

@@ -1,9 +1,11 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.Windows.ApplicationModel.DynamicDependency;
+using Microsoft.Windows.AppLifecycle;
 
 namespace X3FTester;
 
@@ -47,6 +49,18 @@ public class Program
         var isPackaged = IsRunningPackaged();
         if (!isPackaged)
             Bootstrap.Initialize(0x00010006);
+
+        // Windows starts a new process for the sign-in link. It hands its activation to the
+        // instance that is already running, whose login waits for it, and starts no UI.
+        var mainInstance = AppInstance.FindOrRegisterForKey("main");
+        if (!mainInstance.IsCurrent)
+        {
+            var activationArgs = AppInstance.GetCurrent().GetActivatedEventArgs();
+            Task.Run(() => mainInstance.RedirectActivationToAsync(activationArgs).AsTask()).Wait();
+
+            if (!isPackaged) Bootstrap.Shutdown();
+            return;
+        }
 
         // Start blocks until the app exits, so the Bootstrap shutdown below runs only after the UI
         // has closed.
