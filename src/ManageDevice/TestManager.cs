@@ -50,8 +50,8 @@ namespace X3FTester.ManageDevice
                             var expectedMin = 6000.0;
                             var expectedMax = 9000.0;
 
-                            if (reply.Result.Force <= expectedMin ||
-                                reply.Result.Force >= expectedMax)
+                            if (reply.Result.Force < expectedMin ||
+                                reply.Result.Force > expectedMax)
                             {
                                 var err = $"The measured force {reply.Result.Force} was outside the expected range. {expectedMin} <= force <= {expectedMax}";
                                 return new FirmwareTestResult(false, reply.Result.Address, reply.Result.Force, err);

@@ -32,7 +32,7 @@ public class LoggingService
             message: message, 
             category: "warning", 
             data: ToStringDictionary(context), 
-            level: BreadcrumbLevel.Info
+            level: BreadcrumbLevel.Warning
         );
     }
 
