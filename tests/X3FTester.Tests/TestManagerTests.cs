@@ -27,6 +27,7 @@ public class TestManagerTests
         // The range's own bounds are inside it.
         { new[] { "{\"Result\":{\"Force\":6000,\"Address\":\"C4:7F:51:0A:12:34\"}}" },
             true, "C4:7F:51:0A:12:34", 6000, "" },
+        // Out of range.
         { new[] { "{\"Result\":{\"Force\":9000.5,\"Address\":\"C4:7F:51:0A:12:34\"}}" },
             false, "C4:7F:51:0A:12:34", 9000.5,
             "The measured force 9000.5 was outside the expected range. 6000 <= force <= 9000" },
