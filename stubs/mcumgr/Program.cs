@@ -35,8 +35,6 @@ internal static class Program
             var arg = args[i];
             if (arg.StartsWith("--connstring="))
                 port = PortOf(arg.Substring("--connstring=".Length));
-            else if (arg == "--connstring" && i + 1 < args.Length)
-                port = PortOf(args[++i]);
             else if (arg == "--conntype" || arg == "-t" || arg == "-r")
                 i++;
             else
