@@ -81,14 +81,20 @@ public class ManageDeviceViewModel : INotifyPropertyChanged
     public async Task LoadDevice()
     {
         IsLoading = true;
-        var tester = new TestManager();
-        var result = await tester.TestDevice(_comPort);
-        Device = await _firmwareManager.getDeviceInfo();
-        if (result.Success)
+        try
         {
-            Device.Address = result.DeviceId;
+            var tester = new TestManager();
+            var result = await tester.TestDevice(_comPort);
+            Device = await _firmwareManager.getDeviceInfo();
+            if (result.Success)
+            {
+                Device.Address = result.DeviceId;
+            }
         }
-        IsLoading = false;
+        finally
+        {
+            IsLoading = false;
+        }
     }
 
     public void UpdateFirmware()

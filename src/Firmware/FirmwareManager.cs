@@ -40,6 +40,7 @@ namespace X3FTester.Firmware
                 // try it again
                 res = await mcuMgr.getImageInfoAsync();
             }
+            if (res == null) throw new InvalidOperationException("No bar answered on " + connectionString);
 
             var device = new ConnectedDevice();
             device.Images = res;
@@ -187,7 +188,11 @@ namespace X3FTester.Firmware
             }
             catch (Exception ex)
             {
-                return;
+                throw;
+            }
+            finally
+            {
+                File.Delete(tempFilePath);
             }
 
             return;
@@ -255,8 +260,9 @@ namespace X3FTester.Firmware
             {
                 using (Process process = Process.Start(psi))
                 {
+                    var errorRead = process.StandardError.ReadToEndAsync();
                     output = process.StandardOutput.ReadToEnd();
-                    string eroor = process.StandardError.ReadToEnd();
+                    string eroor = errorRead.Result;
 
                     process.WaitForExit();
                     return output;
@@ -264,7 +270,11 @@ namespace X3FTester.Firmware
             }
             catch (Exception ex)
             {
-                return "error";
+                throw;
+            }
+            finally
+            {
+                File.Delete(tempFilePath);
             }
         }
     }

@@ -102,7 +102,17 @@ namespace X3FTester.ManageDevice
 
                 // Read after a successful upload. The hash of the image in slot 1 is what gets
                 // marked for test and later confirmed.
-                var deviceInfo = await manager.getDeviceInfo();
+                ConnectedDevice deviceInfo;
+                try
+                {
+                    deviceInfo = await manager.getDeviceInfo();
+                }
+                catch (Exception)
+                {
+                    firmwareUpdateControl.UpdateState("Failure");
+                    firmwareUpdateControl.UpdateProgress("Failed to read the bar's images.");
+                    return;
+                }
                 string newHash = deviceInfo.Images.Slot1.Hash;
 
                 // The order matters. The image is marked for test before the reset so the bar
@@ -139,7 +149,7 @@ namespace X3FTester.ManageDevice
                 firmwareUpdateControl.UpdateState("Success!");
                 firmwareUpdateControl.UpdateProgress("Reconnecting to bar.");
                 
-                await _viewModel.LoadDevice();
+                await InitializeAsync();
                 FirmwareUpdateProgressContainer.Children.Clear();
                 DeviceInfoContainer.Visibility = Visibility.Visible;
             }

@@ -42,6 +42,12 @@ public class FirmwareTests
         var swapped = FirmwareParser.ParseFirmwareInfo(ImageList.Replace("flags: active", "flags: pending")
             .Replace("flags: confirmed", "flags: active confirmed"));
         Assert.Equal("1.0.0", swapped.GetActiveVersion());
+
+        // A bar with a single image lists no slot 1.
+        var single = FirmwareParser.ParseFirmwareInfo(ImageList.Substring(0, ImageList.IndexOf(" image=0 slot=1")) +
+            "Split status: N/A (0)\n");
+        Assert.Equal("1.2.0", single.Slot0.Version);
+        Assert.Null(single.Slot1);
     }
 
     [Fact]

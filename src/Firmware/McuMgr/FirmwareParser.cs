@@ -17,7 +17,7 @@ namespace X3FTester.Firmware.McuMgr
             var lastSection = text
                 .Split(new[] { slot + "\r\n", slot + "\n" }, System.StringSplitOptions.RemoveEmptyEntries)
                 .LastOrDefault();
-            if (lastSection == null) return null;
+            if (lastSection == null || !text.Contains(slot)) return null;
 
             var lines = lastSection.Split(new[] { "\r\n", "\n" }, System.StringSplitOptions.RemoveEmptyEntries);
 

@@ -61,13 +61,13 @@ namespace X3FTester.Firmware.McuMgr
                 completed = match.Groups[1].Value;
                 if (!string.IsNullOrEmpty(match.Groups[2].Value))
                 {
-                    completed = ((int)(Double.Parse(completed) * (match.Groups[2].Value == "KiB" ? 1024 : 1))).ToString();
+                    completed = ((int)(Double.Parse(completed) * (match.Groups[2].Value == "KiB" ? 1024 : 1048576))).ToString();
                 }
 
                 total = match.Groups[3].Value;
                 if (!string.IsNullOrEmpty(match.Groups[4].Value))
                 {
-                    total = ((int)(Double.Parse(total) * (match.Groups[4].Value == "KiB" ? 1024 : 1))).ToString();
+                    total = ((int)(Double.Parse(total) * (match.Groups[4].Value == "KiB" ? 1024 : 1048576))).ToString();
                 }
 
                 percent = match.Groups[5].Value;
@@ -75,7 +75,7 @@ namespace X3FTester.Firmware.McuMgr
                 speed = match.Groups[6].Value;
                 if (!string.IsNullOrEmpty(match.Groups[7].Value))
                 {
-                    speed = ((int)(Double.Parse(speed) * (match.Groups[7].Value == "KiB" ? 1024 : 1))).ToString();
+                    speed = ((int)(Double.Parse(speed) * (match.Groups[7].Value == "KiB" ? 1024 : 1048576))).ToString();
                 }
 
                 time = match.Groups[8].Value;
@@ -193,6 +193,10 @@ namespace X3FTester.Firmware.McuMgr
             {
                 return new FirmwareUpdateResult(false, "", e.Message);
             }
+            finally
+            {
+                File.Delete(psi.FileName);
+            }
         }
 
         private async Task<FirmwareUpdateResult> executeCommandAsync(string command)
@@ -205,6 +209,7 @@ namespace X3FTester.Firmware.McuMgr
                 // try it again
                 outputInfo = await runProcess(psi);
             }
+            File.Delete(psi.FileName);
 
             return outputInfo;
         }
@@ -216,9 +221,10 @@ namespace X3FTester.Firmware.McuMgr
 
                 return await Task<FirmwareUpdateResult>.Run(() =>
                 {
-                    process.WaitForExit();
+                    var errorRead = process.StandardError.ReadToEndAsync();
                     string output = process.StandardOutput.ReadToEndAsync().Result;
-                    string error = process.StandardError.ReadToEndAsync().Result;
+                    string error = errorRead.Result;
+                    process.WaitForExit();
                     if (error != "") return new FirmwareUpdateResult(false, "", error);
 
                     return new FirmwareUpdateResult(true, output, "");
