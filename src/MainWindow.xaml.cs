@@ -1,44 +1,58 @@
+using System.Resources;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Media;
-using System.IO.Ports;
-using System.Linq;
-using Microsoft.UI.Dispatching;
-using X3FTester.Firmware.McuMgr;
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
-using System.Net.NetworkInformation;
+using Windows.ApplicationModel.Resources;
+using WinRT.Interop;
 
-namespace X3FTester
+using Sentry;
+using X3FTester.Services;
+
+namespace X3FTester;
+
+public sealed partial class MainWindow : Window
 {
-    /// <summary>
-    /// Bindable state of one attached unit. Each setter raises PropertyChanged only when the value
-    /// differs, so repeating the same assignment does not refresh bound UI.
-    /// </summary>
-    public class ConnectedDevice : INotifyPropertyChanged
+    public MainWindow()
     {
-        private string _port;
-        private string _address;
-        private string _serialNumber;
-        private string _firmwareVersion;
-        private bool _needsFirmwareUpdate;
-        private FirmwareInfo _images;
+        this.InitializeComponent();
+        // Fixed initial window size in pixels; it applies to every launch and is set only here.
+        AppWindow.Resize(new Windows.Graphics.SizeInt32(2000, 1000));
+    }
 
-        public string Port { get => _port; set { if (_port != value) { _port = value; OnPropertyChanged(); } } }
-        public string Address { get => _address; set { if (_address != value) { _address = value; OnPropertyChanged(); } } }
-        public string SerialNumber { get => _serialNumber; set { if (_serialNumber != value) { _serialNumber = value; OnPropertyChanged(); } } }
-        public string FirmwareVersion { get => _firmwareVersion; set { if (_firmwareVersion != value) { _firmwareVersion = value; OnPropertyChanged(); } } }
-        public bool NeedsFirmwareUpdate { get => _needsFirmwareUpdate; set { if (_needsFirmwareUpdate != value) { _needsFirmwareUpdate = value; OnPropertyChanged(); } } }
-        /// <summary>
-        /// Full FirmwareInfo from the device.
-        /// </summary>
-        public FirmwareInfo Images { get => _images; set { if ((object)_images != (object)value) { _images = value; OnPropertyChanged(); } } }
+    public void NavigateToLogin()
+    {
+        var loginPage = new LoginPage();
+        loginPage.LoginSucceeded += OnLoginSucceeded;
+        RootFrame.Content = loginPage;
+    }
 
-        public event PropertyChangedEventHandler PropertyChanged;
-        /// <summary>
-        /// CallerMemberName supplies the calling property's name, so setters pass nothing.
-        /// </summary>
-        protected void OnPropertyChanged([CallerMemberName] string propertyName = null)
-            => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+    public void NavigateToMain()
+    {
+        var mainPage = new MainPage();
+        mainPage.LogoutRequested += OnLogoutRequested;
+        RootFrame.Content = mainPage;
+    }
+
+    private void OnLoginSucceeded(StoredTokens tokens)
+    {
+        // Setting the Sentry user before navigating means reports raised from the main page carry
+        // this user's id.
+        SentrySdk.ConfigureScope(scope =>
+        {
+            scope.User = new SentryUser { Id = tokens.UserId };
+        });
+
+        NavigateToMain();
+    }
+
+    private void OnLogoutRequested()
+    {
+        // Clearing the user first keeps later reports from being attributed to the signed-out
+        // user.
+        SentrySdk.ConfigureScope(scope =>
+        {
+            scope.User = null;
+        });
+
+        NavigateToLogin();
     }
 }
