@@ -32,7 +32,7 @@ namespace X3FTester
         /// <summary>
         /// Full FirmwareInfo from the device.
         /// </summary>
-        public FirmwareInfo Images { get => _images; set { if ((object)_images != (object)value) { _images = value; OnPropertyChanged(); } } }
+        public FirmwareInfo Images { get => _images; set { if (_images != value) { _images = value; OnPropertyChanged(); } } }
 
         public event PropertyChangedEventHandler PropertyChanged;
         /// <summary>

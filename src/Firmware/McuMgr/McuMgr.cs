@@ -176,7 +176,7 @@ namespace X3FTester.Firmware.McuMgr
                     process.BeginOutputReadLine();
                     process.BeginErrorReadLine();
 
-                    return await Task<FirmwareUpdateResult>.Run(() =>
+                    return await Task.Run(() =>
                     {
                         process.WaitForExit();
 
@@ -219,7 +219,7 @@ namespace X3FTester.Firmware.McuMgr
             using (Process process = Process.Start(psi))
             {
 
-                return await Task<FirmwareUpdateResult>.Run(() =>
+                return await Task.Run(() =>
                 {
                     var errorRead = process.StandardError.ReadToEndAsync();
                     string output = process.StandardOutput.ReadToEndAsync().Result;
@@ -252,7 +252,7 @@ namespace X3FTester.Firmware.McuMgr
                 RedirectStandardError = true,
                 FileName = tempFilePath,
                 WindowStyle = ProcessWindowStyle.Normal,
-                Arguments = $"--conntype serial --connstring=\"dev={connection},baud=115200,mtu=512\" {"-t 5 -r 5 "}" + command
+                Arguments = $"--conntype serial --connstring=\"dev={connection},baud=115200,mtu=512\" -t 5 -r 5 " + command
             };
         }
 
