@@ -123,9 +123,7 @@ namespace X3FTester.Firmware
             {
                 PropertyNameCaseInsensitive = true
             };
-            var relessValues = JsonSerializer.Deserialize<FirmwareVersion>(wirelessData, options);
-
-            return relessValues;
+            return JsonSerializer.Deserialize<FirmwareVersion>(wirelessData, options);
         }
 
         private Version parseImageResult(string imageStr)
@@ -194,8 +192,6 @@ namespace X3FTester.Firmware
             {
                 File.Delete(tempFilePath);
             }
-
-            return;
         }
 
         private void processUpdateInfo(string data)
@@ -262,7 +258,7 @@ namespace X3FTester.Firmware
                 {
                     var errorRead = process.StandardError.ReadToEndAsync();
                     output = process.StandardOutput.ReadToEnd();
-                    string eroor = errorRead.Result;
+                    string error = errorRead.Result;
 
                     process.WaitForExit();
                     return output;
