@@ -184,10 +184,6 @@ namespace X3FTester.Firmware
                     process.WaitForExit();
                 }
             }
-            catch (Exception ex)
-            {
-                throw;
-            }
             finally
             {
                 File.Delete(tempFilePath);
@@ -263,10 +259,6 @@ namespace X3FTester.Firmware
                     process.WaitForExit();
                     return output;
                 }
-            }
-            catch (Exception ex)
-            {
-                throw;
             }
             finally
             {
